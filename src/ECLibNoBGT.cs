@@ -20,7 +20,7 @@ namespace ECLibSharpExample
     {
         /// <summary>
         /// One static source is shared by both tasks and every form instance, so one Cancel stops
-        /// both loops. A cancelled source cannot be reset.
+        /// both loops. A cancelled source cannot be reset, so each Start makes a fresh one.
         /// </summary>
         static CancellationTokenSource source = new CancellationTokenSource();
         static CancellationToken token = source.Token;
@@ -289,8 +289,8 @@ namespace ECLibSharpExample
                         break;
                 }
                 
-                // Parsers return an empty array to drop a row: PEIS always, and chrono when a
-                // conversion fails. OCV rows are always added, with blank cells for values that
+                // Parsers return an empty array to drop a row: chrono and PEIS when a conversion
+                // fails. OCV rows are always added, with blank cells for values that
                 // did not convert.
                 if(parsedData.Length != 0)
                     data_grid.Rows.Add(parsedData);
@@ -328,7 +328,7 @@ namespace ECLibSharpExample
                 TimeSpan ts = TimeSpan.FromSeconds(30);
                 DateTime startTime = DateTime.Now;
 
-                while (DateTime.Now - startTime > ts)
+                while (DateTime.Now - startTime < ts)
                 {
                     if (this.taskDataProcess.IsCompleted)
                         break;
@@ -386,8 +386,7 @@ namespace ECLibSharpExample
                 default: // Technique like CA and CP have the same output config
                     // Setup columns in the dataGrid
                     data_grid.ColumnCount = 4;
-                    // Reached for every technique other than OCV, PEIS included. Its parser
-                    // returns no cells, so the grid stays empty.
+                    // Reached for every technique other than OCV, PEIS included.
                     data_grid.Columns[0].Name = "Time";
                     data_grid.Columns[1].Name = "Ewe";
                     data_grid.Columns[2].Name = "I";
@@ -528,7 +527,8 @@ namespace ECLibSharpExample
             // Calculate current row start offset based on the total number of column
             int row_index = idx * data.Infos.NbCols;
             
-            String[] items = new String[0];
+            // PEIS rows are laid out as the chrono ones: Time, Ewe, I, cycle.
+            String[] items = parseChronoData(data, idx);
 
             return items;
         }
@@ -549,22 +549,22 @@ namespace ECLibSharpExample
             // it after BL_LoadTechnique whether the load succeeds or fails.
             parameters.pparams = Marshal.AllocHGlobal(parameters.len * param_size);
 
-            ECLib.BL_DefineBoolParameter("vs_initial", false, 0, (IntPtr)parameters.pparams + param_size * 1);
-            ECLib.BL_DefineBoolParameter("vs_final", false, 0, (IntPtr)parameters.pparams + param_size * 2);
-            ECLib.BL_DefineSglParameter("Initial_Voltage_step", 1.000f, 0, (IntPtr)parameters.pparams + param_size * 3);
-            ECLib.BL_DefineSglParameter("Final_Voltage_step", 1.000f, 0, (IntPtr)parameters.pparams + param_size * 4);
-            ECLib.BL_DefineSglParameter("Duration_step", 1.000f, 0, (IntPtr)parameters.pparams + param_size * 5);
-            ECLib.BL_DefineIntParameter("Step_number", 0, 0, (IntPtr)parameters.pparams + param_size * 6);
-            ECLib.BL_DefineSglParameter("Record_every_dT", 0.100f, 0, (IntPtr)parameters.pparams + param_size * 7);
-            ECLib.BL_DefineSglParameter("Record_every_dI", 0.010f, 0, (IntPtr)parameters.pparams + param_size * 8);
-            ECLib.BL_DefineSglParameter("Final_frequency", 100.000f, 0, (IntPtr)parameters.pparams + param_size * 9);
-            ECLib.BL_DefineSglParameter("Initial_frequency", 1.000f, 0, (IntPtr)parameters.pparams + param_size * 10);
-            ECLib.BL_DefineBoolParameter("sweep", true, 0, (IntPtr)parameters.pparams + param_size * 11);
-            ECLib.BL_DefineSglParameter("Amplitude_Voltage", 1.000f, 0, (IntPtr)parameters.pparams + param_size * 12);
-            ECLib.BL_DefineIntParameter("Frequency_number", 10, 0, (IntPtr)parameters.pparams + param_size * 13);
-            ECLib.BL_DefineIntParameter("Average_N_times", 1, 0, (IntPtr)parameters.pparams + param_size * 14);
-            ECLib.BL_DefineBoolParameter("Correction", true, 0, (IntPtr)parameters.pparams + param_size * 15);
-            ECLib.BL_DefineSglParameter("Wait_for_steady", 1.000f, 0, (IntPtr)parameters.pparams + param_size * 16);
+            ECLib.BL_DefineBoolParameter("vs_initial", false, 0, (IntPtr)parameters.pparams + param_size * 0);
+            ECLib.BL_DefineBoolParameter("vs_final", false, 0, (IntPtr)parameters.pparams + param_size * 1);
+            ECLib.BL_DefineSglParameter("Initial_Voltage_step", 1.000f, 0, (IntPtr)parameters.pparams + param_size * 2);
+            ECLib.BL_DefineSglParameter("Final_Voltage_step", 1.000f, 0, (IntPtr)parameters.pparams + param_size * 3);
+            ECLib.BL_DefineSglParameter("Duration_step", 1.000f, 0, (IntPtr)parameters.pparams + param_size * 4);
+            ECLib.BL_DefineIntParameter("Step_number", 0, 0, (IntPtr)parameters.pparams + param_size * 5);
+            ECLib.BL_DefineSglParameter("Record_every_dT", 0.100f, 0, (IntPtr)parameters.pparams + param_size * 6);
+            ECLib.BL_DefineSglParameter("Record_every_dI", 0.010f, 0, (IntPtr)parameters.pparams + param_size * 7);
+            ECLib.BL_DefineSglParameter("Final_frequency", 100.000f, 0, (IntPtr)parameters.pparams + param_size * 8);
+            ECLib.BL_DefineSglParameter("Initial_frequency", 1.000f, 0, (IntPtr)parameters.pparams + param_size * 9);
+            ECLib.BL_DefineBoolParameter("sweep", true, 0, (IntPtr)parameters.pparams + param_size * 10);
+            ECLib.BL_DefineSglParameter("Amplitude_Voltage", 1.000f, 0, (IntPtr)parameters.pparams + param_size * 11);
+            ECLib.BL_DefineIntParameter("Frequency_number", 10, 0, (IntPtr)parameters.pparams + param_size * 12);
+            ECLib.BL_DefineIntParameter("Average_N_times", 1, 0, (IntPtr)parameters.pparams + param_size * 13);
+            ECLib.BL_DefineBoolParameter("Correction", true, 0, (IntPtr)parameters.pparams + param_size * 14);
+            ECLib.BL_DefineSglParameter("Wait_for_steady", 1.000f, 0, (IntPtr)parameters.pparams + param_size * 15);
 
             return result;
         }
@@ -839,6 +839,8 @@ namespace ECLibSharpExample
                     in_acquisition = true;
 
                     // New Task model
+                    source = new CancellationTokenSource();
+                    token = source.Token;
                     taskMsgProcess = Task.Run(() => MessageProcessor(new ECLibThreadWork { id = conn_id, channel = selected_channel }, token));
                     // Each work object is built when its task starts running and reads conn_id and
                     // selected_channel at that moment.
@@ -896,8 +898,8 @@ namespace ECLibSharpExample
                     {
                         if (dataInfos.NbRows != 0 && dataInfos.NbCols != 0)
                         {
-                            // Process the acquired data
-                            ProcessData(new ECLibData
+                            // Process the acquired data on the UI thread
+                            BeginInvoke(new Action<ECLibData>(ProcessData), new ECLibData
                             {
                                 Infos = dataInfos,
                                 Curr = current_values,
@@ -915,8 +917,8 @@ namespace ECLibSharpExample
                     }
                 }
             
-                // Perform subsequent task using task results
-                RunCleanupProcess(1, result);
+                // Perform subsequent task using task results, on the UI thread
+                BeginInvoke(new Action<int, ECLib.ErrorCode>(RunCleanupProcess), 1, result);
             }
             finally
             {
@@ -972,8 +974,7 @@ namespace ECLibSharpExample
 
                     if (result == ECLib.ErrorCode.ERR_NOERROR && message[0] != 0)
                     {
-                        logWriter.LogWrite(Encoding.ASCII.GetString(message), false);
-                        RunCleanupProcess(0, result);
+                        logWriter.LogWrite(Encoding.ASCII.GetString(message, 0, szBuffer), false);
                     }
                     else if (result != ECLib.ErrorCode.ERR_NOERROR)
                         break; // Stop on error
@@ -983,6 +984,9 @@ namespace ECLibSharpExample
 
                     Thread.Sleep(100);
                 }
+
+                // Perform subsequent task using task results, on the UI thread
+                BeginInvoke(new Action<int, ECLib.ErrorCode>(RunCleanupProcess), 0, result);
             }
             finally
             {
@@ -1105,6 +1109,7 @@ namespace ECLibSharpExample
             // 
             // data_grid
             // 
+            this.data_grid.AllowUserToAddRows = false;
             this.data_grid.ColumnHeadersHeightSizeMode = System.Windows.Forms.DataGridViewColumnHeadersHeightSizeMode.AutoSize;
             this.data_grid.Location = new System.Drawing.Point(9, 25);
             this.data_grid.Margin = new System.Windows.Forms.Padding(4);

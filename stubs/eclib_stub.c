@@ -195,7 +195,7 @@ int BL_LoadFirmware(int id, const unsigned char *map, int *results, unsigned cha
     if (ret != ERR_NOERROR)
         return ret;
     for (int c = 0; c < length; c++) {
-        results[c] = map[c] && c >= NB_PLUGGED ? ERR_CHANNELNOTPLUGGED : ERR_NOERROR;
+        results[c] = ERR_NOERROR;
         if (!map[c] || c >= NB_PLUGGED || (channels[c].firmware && !force_reload))
             continue;
         if (channels[c].state == STATE_RUN) {

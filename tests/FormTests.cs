@@ -55,12 +55,26 @@ public class FormTests
         public string Columns { get { return string.Join(",", Grid.Columns.Cast<DataGridViewColumn>().Select(c => c.Name)); } }
         public List<string> Cells(int column) { return Grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[column].Value).ToList(); }
 
+        int runs;
+
+        public void Start()
+        {
+            Click("ack_start_btn");
+            Assert.Equal("Started", State);
+            runs++;
+        }
+
+        // Waits until the run is stopped and both of its loops have finished.
+        public bool Stopped()
+        {
+            return WaitFor(() => State == "Stopped" && Log().Split('\n').Count(l => l.Contains("Message thread finished")) == runs);
+        }
+
         public void Acquire(string technique)
         {
             Find<ComboBox>("technique_combo").SelectedItem = technique;
-            Click("ack_start_btn");
-            Assert.Equal("Started", State);
-            Assert.True(WaitFor(() => State == "Stopped"), technique + " did not stop by itself");
+            Start();
+            Assert.True(Stopped(), technique + " did not stop by itself");
         }
     }
 
@@ -176,6 +190,131 @@ public class FormTests
             s.Click("quit_btn");
             Assert.True(s.Form.IsDisposed);
             Assert.Equal(2, s.Log().Split('\n').Count(l => l.EndsWith("Disconnected.\r") || l.EndsWith("Disconnected.")));
+        });
+    }
+
+    [Fact]
+    public void Choosing_a_technique_sets_the_grid_columns()
+    {
+        Ui(s =>
+        {
+            s.Connect();
+            var techniques = s.Find<ComboBox>("technique_combo");
+            foreach (var technique in new[] { "ChronoAmperometry", "ChronoPotentiometry", "PEIS" })
+            {
+                techniques.SelectedItem = technique;
+                Assert.Equal("Time,Ewe,I,cycle", s.Columns);
+            }
+            techniques.SelectedItem = "OCV";
+            Assert.Equal("Time,Ewe,Ece", s.Columns);
+
+            Environment.SetEnvironmentVariable("ECLIB_DEVICE_CODE", "1");
+            try
+            {
+                s.Click("disconnect_btn");
+                s.Connect();
+                Assert.Equal("Time,Ewe", s.Columns);
+                s.Acquire("OCV");
+                Assert.All(s.Cells(1), ewe => Assert.Equal("0.250000", ewe));
+            }
+            finally { Environment.SetEnvironmentVariable("ECLIB_DEVICE_CODE", null); }
+        });
+    }
+
+    [Fact]
+    public void OCV_acquires_at_the_rest_potential_until_its_rest_time_and_logs_the_channel_messages()
+    {
+        Ui(s =>
+        {
+            s.Connect();
+            s.Start();
+            Assert.True(s.WaitFor(() => s.Grid.Rows.Count > 0));
+            Assert.Equal("Started", s.State);
+            Assert.True(s.Stopped());
+            Assert.Equal(300, s.Grid.Rows.Count);
+            Assert.Equal("300", s.Find<Label>("points_count_label").Text);
+            Assert.All(s.Cells(1), ewe => Assert.Equal("0.250000", ewe));
+            Assert.Equal("2.990000", s.Cells(0).Last());
+            Assert.Contains("OCV started on channel 0" + Environment.NewLine, s.Log());
+            Assert.Empty(s.Boxes);
+        });
+    }
+
+    static List<string> Steps(List<string> cells)
+    {
+        return cells.Where((c, i) => i == 0 || c != cells[i - 1]).ToList();
+    }
+
+    [Fact]
+    public void Chrono_techniques_follow_their_steps_and_PEIS_holds_its_voltage()
+    {
+        Ui(s =>
+        {
+            s.Connect();
+            s.Acquire("ChronoAmperometry");
+            Assert.Equal(new[] { "1.500000", "-1.000000", "2.000000" }, Steps(s.Cells(1)));
+            Assert.Equal(new[] { "0.001250", "-0.001250", "0.001750" }, Steps(s.Cells(2)));
+            Assert.Equal(40, s.Grid.Rows.Count);
+
+            s.Acquire("ChronoPotentiometry");
+            Assert.Equal(new[] { "0.002000", "-0.001000", "0.004000" }, Steps(s.Cells(2)));
+            Assert.Equal(new[] { "2.250000", "-0.750000", "4.250000" }, Steps(s.Cells(1)));
+
+            s.Acquire("PEIS");
+            Assert.Equal(new[] { "1.000000" }, Steps(s.Cells(1)));
+            Assert.Equal(10, s.Grid.Rows.Count);
+            Assert.Equal("0.900000", s.Cells(0).Last());
+            Assert.Empty(s.Boxes);
+        });
+    }
+
+    [Fact]
+    public void Stop_ends_a_run_and_a_second_Start_acquires_again()
+    {
+        Ui(s =>
+        {
+            s.Connect();
+            s.Start();
+            Assert.True(s.WaitFor(() => s.Grid.Rows.Count > 10));
+            s.Click("ack_stop_btn");
+            Assert.True(s.Stopped());
+            int rows = s.Grid.Rows.Count;
+            s.WaitFor(() => false, 0.5);
+            Assert.Equal(rows, s.Grid.Rows.Count);
+            Assert.Contains("Task closed successfully", s.Log());
+            Assert.DoesNotContain("Task couldn't be completed", s.Log());
+
+            s.Start();
+            Assert.True(s.WaitFor(() => s.Grid.Rows.Count > 10));
+            Assert.Equal("Started", s.State);
+            s.Click("ack_stop_btn");
+            Assert.Contains("OCV stopped on channel 0", s.Log());
+        });
+    }
+
+    [Fact]
+    public void Copy_puts_the_rows_on_the_clipboard()
+    {
+        Ui(s =>
+        {
+            s.Connect();
+            s.Acquire("PEIS");
+            s.Click("copy_btn");
+            var text = Clipboard.GetText();
+            Assert.Contains("0.900000", text);
+            Assert.Equal(10, text.Split('\n').Count(l => l.Contains("1.000000")));
+        });
+    }
+
+    [Fact]
+    public void Start_while_disconnected_reports_and_starts_nothing()
+    {
+        Ui(s =>
+        {
+            s.Click("ack_start_btn");
+            Assert.Equal(new[] { "Error setting a parameter: ERR_NOERROR", "Couldn't start acquisition" }, s.Boxes);
+            Assert.Equal("Stopped", s.State);
+            Assert.True(s.Find<Button>("ack_start_btn").Enabled);
         });
     }
 }
