@@ -189,7 +189,7 @@ public class FormTests
             s.Connect();
             s.Click("quit_btn");
             Assert.True(s.Form.IsDisposed);
-            Assert.Equal(2, s.Log().Split('\n').Count(l => l.EndsWith("Disconnected.\r") || l.EndsWith("Disconnected.")));
+            Assert.Equal(2, s.Log().Split('\n').Count(l => l.TrimEnd().EndsWith("Disconnected.")));
         });
     }
 
