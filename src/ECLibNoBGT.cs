@@ -307,6 +307,10 @@ namespace ECLibSharpExample
         /// </summary>
         private void wait_threads()
         {
+            // No acquisition was started yet, so there is nothing to wait for.
+            if (this.taskDataProcess == null || this.taskMsgProcess == null)
+                return;
+
             // Set the cursor as a wait cursor
             Cursor.Current = Cursors.WaitCursor;
 
@@ -461,7 +465,7 @@ namespace ECLibSharpExample
             // The two 32-bit words form one 64-bit tick count, high word first, and t is StartTime
             // plus ticks times TimeBase. With msw 0, lsw 2000 and TimeBase 0.0001, t is StartTime
             // + 0.2.
-            long ts_converted = (((long)ts_msw << 32) + ts_lsw);
+            long ts_converted = (((long)ts_msw << 32) + (uint)ts_lsw);
             double t = data.Infos.StartTime + (data.Curr.TimeBase * ts_converted);
             float ewe_f = 0;
 
@@ -502,7 +506,7 @@ namespace ECLibSharpExample
             // The cycle count is shown as the raw integer, without conversion.
             var cycle = data.Buf[row_index + 4];
 
-            long ts_converted = (((long)ts_msw << 32) + ts_lsw);
+            long ts_converted = (((long)ts_msw << 32) + (uint)ts_lsw);
             double t = data.Infos.StartTime + (data.Curr.TimeBase * ts_converted);
             float ewe_f = 0;
             float i_f = 0;
@@ -704,7 +708,12 @@ namespace ECLibSharpExample
                 ret = ECLib.BL_LoadTechnique(conn_id, selected_channel, file, parameters, true, true, show_params.Checked);
             }
             else
+            {
                 MessageBox.Show("Error setting a parameter: " + ret);
+                // Nothing was loaded, so Start must not go on even when every definition succeeded.
+                if (ret == ECLib.ErrorCode.ERR_NOERROR)
+                    ret = ECLib.ErrorCode.ERR_INVALIDPARAMETERS;
+            }
 
             // Free memory
             Marshal.FreeHGlobal(parameters.pparams);
@@ -841,10 +850,13 @@ namespace ECLibSharpExample
                     // New Task model
                     source = new CancellationTokenSource();
                     token = source.Token;
-                    taskMsgProcess = Task.Run(() => MessageProcessor(new ECLibThreadWork { id = conn_id, channel = selected_channel }, token));
+                    // Each field holds its task before the task runs, so the loop's finally disposes that task.
+                    taskMsgProcess = new Task(() => MessageProcessor(new ECLibThreadWork { id = conn_id, channel = selected_channel }, token));
+                    taskMsgProcess.Start();
                     // Each work object is built when its task starts running and reads conn_id and
                     // selected_channel at that moment.
-                    taskDataProcess = Task.Run(() => DataProcessor(new ECLibThreadWork { id = conn_id, channel = selected_channel }, token));
+                    taskDataProcess = new Task(() => DataProcessor(new ECLibThreadWork { id = conn_id, channel = selected_channel }, token));
+                    taskDataProcess.Start();
                 }
                 else
                 {
@@ -922,8 +934,8 @@ namespace ECLibSharpExample
             }
             finally
             {
-                // Dispose the task
-                taskDataProcess.Dispose();
+                // Dispose the task once it has completed
+                taskDataProcess.ContinueWith(t => t.Dispose());
             }
         }
 
@@ -990,8 +1002,8 @@ namespace ECLibSharpExample
             }
             finally
             {
-                // Dispose the task
-                taskMsgProcess.Dispose();
+                // Dispose the task once it has completed
+                taskMsgProcess.ContinueWith(t => t.Dispose());
             }
         }
 

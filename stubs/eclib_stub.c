@@ -67,7 +67,7 @@ static void post(Channel *c, int channel, const char *what)
 static int enter(int id, int channel, Channel **c)
 {
     pthread_mutex_lock(&lock);
-    int ret = id != current_id ? ERR_NOTCONNECTED : channel < 0 || channel >= NB_PLUGGED ? ERR_CHANNELNOTPLUGGED : ERR_NOERROR;
+    int ret = id < 0 || id != current_id ? ERR_NOTCONNECTED : channel < 0 || channel >= NB_PLUGGED ? ERR_CHANNELNOTPLUGGED : ERR_NOERROR;
     if (ret != ERR_NOERROR)
         pthread_mutex_unlock(&lock);
     else if (c)

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using ECLibSharpExample;
 using Xunit;
@@ -237,6 +238,13 @@ public class FormTests
             Assert.Equal("2.990000", s.Cells(0).Last());
             Assert.Contains("OCV started on channel 0" + Environment.NewLine, s.Log());
             Assert.Empty(s.Boxes);
+            // Both loops end without a fault.
+            foreach (var field in new[] { "taskDataProcess", "taskMsgProcess" })
+            {
+                var task = (Task)typeof(ECLibNoBGT).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(s.Form);
+                Assert.True(s.WaitFor(() => task.IsCompleted));
+                Assert.Equal(TaskStatus.RanToCompletion, task.Status);
+            }
         });
     }
 
@@ -312,7 +320,7 @@ public class FormTests
         Ui(s =>
         {
             s.Click("ack_start_btn");
-            Assert.Equal(new[] { "Error setting a parameter: ERR_NOERROR", "Couldn't start acquisition" }, s.Boxes);
+            Assert.Equal(new[] { "Error setting a parameter: ERR_NOERROR", "Error loading technique: ERR_INVALIDPARAMETERS" }, s.Boxes);
             Assert.Equal("Stopped", s.State);
             Assert.True(s.Find<Button>("ack_start_btn").Enabled);
         });
