@@ -97,7 +97,7 @@ namespace ECLibSharpExample
             logWriter.LogWrite("=== LOG ===", false);
         }
 
-        // Function called when foo_worker (BackgroundWorker) completes the work
+        // Function called when a BackgroundWorker completes the work
         private void worker_completed(object sender, RunWorkerCompletedEventArgs e)
         {
             // If the work was cancelled or connection is lost stop the method
@@ -149,26 +149,26 @@ namespace ECLibSharpExample
             try
             {
                 // 2. Retrieve the argument using the work parameter
-                BackgroundWorker foo_worker = sender as BackgroundWorker;
+                BackgroundWorker worker = sender as BackgroundWorker;
                 ECLibThreadWork work = e.Argument as ECLibThreadWork;
 
                 int szBuffer = 512;
                 byte[] message = new byte[szBuffer];
 
-                // 3. do the work, if foo takes time, updates from this work can be 
+                // 3. do the work, if it takes time, updates from this work can be 
                 // reported through ReportProgress function
-                while (!foo_worker.CancellationPending)
+                while (!worker.CancellationPending)
                 {
                     // Polled about every 100 ms until cancelled or a call fails.
                     result = ECLib.BL_GetMessage(work.id, work.channel, message, ref szBuffer);
 
                     // A zero first byte means no message is waiting, and the loop keeps polling.
                     if (result == ECLib.ErrorCode.ERR_NOERROR && message[0] != 0)
-                        foo_worker.ReportProgress(0, Encoding.ASCII.GetString(message));
+                        worker.ReportProgress(0, Encoding.ASCII.GetString(message));
                     else if (result != ECLib.ErrorCode.ERR_NOERROR)
                     {
                         // Bail
-                        foo_worker.ReportProgress((int)result);
+                        worker.ReportProgress((int)result);
                         break;
                     }
 
@@ -196,14 +196,14 @@ namespace ECLibSharpExample
             try
             {
                 // 2. Retrieve the argument using the work parameter
-                BackgroundWorker foo_worker = sender as BackgroundWorker;
+                BackgroundWorker worker = sender as BackgroundWorker;
                 ECLibThreadWork work = e.Argument as ECLibThreadWork;
 
                 bool is_last = false;
                 ECLib.DataInfos dataInfos = new ECLib.DataInfos();
                 ECLib.CurrentValues current_values = new ECLib.CurrentValues();
 
-                while (!foo_worker.CancellationPending && !is_last)
+                while (!worker.CancellationPending && !is_last)
                 {
                     // A fresh buffer each pass, because the previous one goes to ReportProgress
                     // and is read later on the UI thread. Reusing it would let the next BL_GetData
@@ -220,7 +220,7 @@ namespace ECLibSharpExample
                         if (dataInfos.NbRows != 0 && dataInfos.NbCols != 0)
                         {
                             // Some data has been read, we can parse it
-                            foo_worker.ReportProgress(0, new ECLibData
+                            worker.ReportProgress(0, new ECLibData
                             {
                                 Infos = dataInfos,
                                 Curr = current_values,
@@ -237,7 +237,7 @@ namespace ECLibSharpExample
                         // The error code goes out as the progress percentage with no UserState.
                         // The progress handler skips such reports, and the code reaches
                         // worker_completed through e.Result.
-                        foo_worker.ReportProgress((int)result);
+                        worker.ReportProgress((int)result);
                         is_last = true;
                     }
                 }
