@@ -553,22 +553,22 @@ namespace ECLibSharpExample
             // it after BL_LoadTechnique whether the load succeeds or fails.
             parameters.pparams = Marshal.AllocHGlobal(parameters.len * param_size);
 
-            ECLib.BL_DefineBoolParameter("vs_initial", false, 0, (IntPtr)parameters.pparams + param_size * 0);
-            ECLib.BL_DefineBoolParameter("vs_final", false, 0, (IntPtr)parameters.pparams + param_size * 1);
-            ECLib.BL_DefineSglParameter("Initial_Voltage_step", 1.000f, 0, (IntPtr)parameters.pparams + param_size * 2);
-            ECLib.BL_DefineSglParameter("Final_Voltage_step", 1.000f, 0, (IntPtr)parameters.pparams + param_size * 3);
-            ECLib.BL_DefineSglParameter("Duration_step", 1.000f, 0, (IntPtr)parameters.pparams + param_size * 4);
-            ECLib.BL_DefineIntParameter("Step_number", 0, 0, (IntPtr)parameters.pparams + param_size * 5);
-            ECLib.BL_DefineSglParameter("Record_every_dT", 0.100f, 0, (IntPtr)parameters.pparams + param_size * 6);
-            ECLib.BL_DefineSglParameter("Record_every_dI", 0.010f, 0, (IntPtr)parameters.pparams + param_size * 7);
-            ECLib.BL_DefineSglParameter("Final_frequency", 100.000f, 0, (IntPtr)parameters.pparams + param_size * 8);
-            ECLib.BL_DefineSglParameter("Initial_frequency", 1.000f, 0, (IntPtr)parameters.pparams + param_size * 9);
-            ECLib.BL_DefineBoolParameter("sweep", true, 0, (IntPtr)parameters.pparams + param_size * 10);
-            ECLib.BL_DefineSglParameter("Amplitude_Voltage", 1.000f, 0, (IntPtr)parameters.pparams + param_size * 11);
-            ECLib.BL_DefineIntParameter("Frequency_number", 10, 0, (IntPtr)parameters.pparams + param_size * 12);
-            ECLib.BL_DefineIntParameter("Average_N_times", 1, 0, (IntPtr)parameters.pparams + param_size * 13);
-            ECLib.BL_DefineBoolParameter("Correction", true, 0, (IntPtr)parameters.pparams + param_size * 14);
-            ECLib.BL_DefineSglParameter("Wait_for_steady", 1.000f, 0, (IntPtr)parameters.pparams + param_size * 15);
+            ECLib.BL_DefineBoolParameter("vs_initial", false, 0, parameters.pparams + param_size * 0);
+            ECLib.BL_DefineBoolParameter("vs_final", false, 0, parameters.pparams + param_size * 1);
+            ECLib.BL_DefineSglParameter("Initial_Voltage_step", 1.000f, 0, parameters.pparams + param_size * 2);
+            ECLib.BL_DefineSglParameter("Final_Voltage_step", 1.000f, 0, parameters.pparams + param_size * 3);
+            ECLib.BL_DefineSglParameter("Duration_step", 1.000f, 0, parameters.pparams + param_size * 4);
+            ECLib.BL_DefineIntParameter("Step_number", 0, 0, parameters.pparams + param_size * 5);
+            ECLib.BL_DefineSglParameter("Record_every_dT", 0.100f, 0, parameters.pparams + param_size * 6);
+            ECLib.BL_DefineSglParameter("Record_every_dI", 0.010f, 0, parameters.pparams + param_size * 7);
+            ECLib.BL_DefineSglParameter("Final_frequency", 100.000f, 0, parameters.pparams + param_size * 8);
+            ECLib.BL_DefineSglParameter("Initial_frequency", 1.000f, 0, parameters.pparams + param_size * 9);
+            ECLib.BL_DefineBoolParameter("sweep", true, 0, parameters.pparams + param_size * 10);
+            ECLib.BL_DefineSglParameter("Amplitude_Voltage", 1.000f, 0, parameters.pparams + param_size * 11);
+            ECLib.BL_DefineIntParameter("Frequency_number", 10, 0, parameters.pparams + param_size * 12);
+            ECLib.BL_DefineIntParameter("Average_N_times", 1, 0, parameters.pparams + param_size * 13);
+            ECLib.BL_DefineBoolParameter("Correction", true, 0, parameters.pparams + param_size * 14);
+            ECLib.BL_DefineSglParameter("Wait_for_steady", 1.000f, 0, parameters.pparams + param_size * 15);
 
             return result;
         }
@@ -586,10 +586,10 @@ namespace ECLibSharpExample
             // Four slots, filled at indexes 0 to 3.
             parameters.pparams = Marshal.AllocHGlobal(parameters.len * param_size);
 
-            result = ECLib.BL_DefineSglParameter("Rest_time_T", 3.000f, 0, (IntPtr)parameters.pparams + param_size * 0);
-            result = ECLib.BL_DefineSglParameter("Record_every_dE", 0.100f, 0, (IntPtr)parameters.pparams + param_size * 1);
-            result = ECLib.BL_DefineSglParameter("Record_every_dT", 0.010f, 0, (IntPtr)parameters.pparams + param_size * 2);
-            result = ECLib.BL_DefineIntParameter("E_Range", 3, 0, (IntPtr)parameters.pparams + param_size * 3);
+            result = ECLib.BL_DefineSglParameter("Rest_time_T", 3.000f, 0, parameters.pparams + param_size * 0);
+            result = ECLib.BL_DefineSglParameter("Record_every_dE", 0.100f, 0, parameters.pparams + param_size * 1);
+            result = ECLib.BL_DefineSglParameter("Record_every_dT", 0.010f, 0, parameters.pparams + param_size * 2);
+            result = ECLib.BL_DefineIntParameter("E_Range", 3, 0, parameters.pparams + param_size * 3);
 
             return result;
         }
@@ -600,33 +600,33 @@ namespace ECLibSharpExample
 
             int param_size = Marshal.SizeOf(typeof(ECLib.EccParam));
 
-            file = ECLib.is_vmp4(infos.DeviceCode) ? "ca4.ecc" : "ca.ecc"; ;
+            file = ECLib.is_vmp4(infos.DeviceCode) ? "ca4.ecc" : "ca.ecc";
 
             // Define MANDATORY technique parameters
             parameters.len = 16;
             parameters.pparams = Marshal.AllocHGlobal(parameters.len * param_size);
 
-            result |= ECLib.BL_DefineSglParameter("Voltage_step", 1.500f, 0, (IntPtr)parameters.pparams + param_size * 0);
-            result |= ECLib.BL_DefineBoolParameter("vs_initial", false, 0, (IntPtr)parameters.pparams + param_size * 1);
-            result |= ECLib.BL_DefineSglParameter("Duration_step", 0.100f, 0, (IntPtr)parameters.pparams + param_size * 2);
+            result |= ECLib.BL_DefineSglParameter("Voltage_step", 1.500f, 0, parameters.pparams + param_size * 0);
+            result |= ECLib.BL_DefineBoolParameter("vs_initial", false, 0, parameters.pparams + param_size * 1);
+            result |= ECLib.BL_DefineSglParameter("Duration_step", 0.100f, 0, parameters.pparams + param_size * 2);
 
             // The third argument is the step index. Steps 0, 1 and 2 each get their own
             // Voltage_step, vs_initial and Duration_step.
-            result |= ECLib.BL_DefineSglParameter("Voltage_step", -1.000f, 1, (IntPtr)parameters.pparams + param_size * 3);
-            result |= ECLib.BL_DefineBoolParameter("vs_initial", false, 1, (IntPtr)parameters.pparams + param_size * 4);
-            result |= ECLib.BL_DefineSglParameter("Duration_step", 0.200f, 1, (IntPtr)parameters.pparams + param_size * 5);
+            result |= ECLib.BL_DefineSglParameter("Voltage_step", -1.000f, 1, parameters.pparams + param_size * 3);
+            result |= ECLib.BL_DefineBoolParameter("vs_initial", false, 1, parameters.pparams + param_size * 4);
+            result |= ECLib.BL_DefineSglParameter("Duration_step", 0.200f, 1, parameters.pparams + param_size * 5);
 
-            result |= ECLib.BL_DefineSglParameter("Voltage_step", 2.000f, 2, (IntPtr)parameters.pparams + param_size * 6);
-            result |= ECLib.BL_DefineBoolParameter("vs_initial", false, 2, (IntPtr)parameters.pparams + param_size * 7);
-            result |= ECLib.BL_DefineSglParameter("Duration_step", 0.100f, 2, (IntPtr)parameters.pparams + param_size * 8);
+            result |= ECLib.BL_DefineSglParameter("Voltage_step", 2.000f, 2, parameters.pparams + param_size * 6);
+            result |= ECLib.BL_DefineBoolParameter("vs_initial", false, 2, parameters.pparams + param_size * 7);
+            result |= ECLib.BL_DefineSglParameter("Duration_step", 0.100f, 2, parameters.pparams + param_size * 8);
 
-            result |= ECLib.BL_DefineIntParameter("Step_number", 2, 0, (IntPtr)parameters.pparams + param_size * 9);
-            result |= ECLib.BL_DefineIntParameter("N_Cycles", 0, 0, (IntPtr)parameters.pparams + param_size * 10);
-            result |= ECLib.BL_DefineSglParameter("Record_every_dI", 0.100f, 0, (IntPtr)parameters.pparams + param_size * 11);
-            result |= ECLib.BL_DefineSglParameter("Record_every_dT", 0.010f, 0, (IntPtr)parameters.pparams + param_size * 12);
-            result |= ECLib.BL_DefineIntParameter("I_Range", 12, 0, (IntPtr)parameters.pparams + param_size * 13);
-            result |= ECLib.BL_DefineIntParameter("E_Range", 3, 0, (IntPtr)parameters.pparams + param_size * 14);
-            result |= ECLib.BL_DefineIntParameter("Bandwidth", 5, 0, (IntPtr)parameters.pparams + param_size * 15);
+            result |= ECLib.BL_DefineIntParameter("Step_number", 2, 0, parameters.pparams + param_size * 9);
+            result |= ECLib.BL_DefineIntParameter("N_Cycles", 0, 0, parameters.pparams + param_size * 10);
+            result |= ECLib.BL_DefineSglParameter("Record_every_dI", 0.100f, 0, parameters.pparams + param_size * 11);
+            result |= ECLib.BL_DefineSglParameter("Record_every_dT", 0.010f, 0, parameters.pparams + param_size * 12);
+            result |= ECLib.BL_DefineIntParameter("I_Range", 12, 0, parameters.pparams + param_size * 13);
+            result |= ECLib.BL_DefineIntParameter("E_Range", 3, 0, parameters.pparams + param_size * 14);
+            result |= ECLib.BL_DefineIntParameter("Bandwidth", 5, 0, parameters.pparams + param_size * 15);
 
             return result;
         }
@@ -637,33 +637,33 @@ namespace ECLibSharpExample
 
             int param_size = Marshal.SizeOf(typeof(ECLib.EccParam));
 
-            file = ECLib.is_vmp4(infos.DeviceCode) ? "cp4.ecc" : "cp.ecc"; ;
+            file = ECLib.is_vmp4(infos.DeviceCode) ? "cp4.ecc" : "cp.ecc";
 
             // Define MANDATORY technique parameters
             parameters.len = 16;
             parameters.pparams = Marshal.AllocHGlobal(parameters.len * param_size);
 
-            ECLib.BL_DefineSglParameter("Current_step", 0.002f, 0, (IntPtr)parameters.pparams + param_size * 0);
-            ECLib.BL_DefineBoolParameter("vs_initial", false, 0, (IntPtr)parameters.pparams + param_size * 1);
-            ECLib.BL_DefineSglParameter("Duration_step", 0.100f, 0, (IntPtr)parameters.pparams + param_size * 2);
+            ECLib.BL_DefineSglParameter("Current_step", 0.002f, 0, parameters.pparams + param_size * 0);
+            ECLib.BL_DefineBoolParameter("vs_initial", false, 0, parameters.pparams + param_size * 1);
+            ECLib.BL_DefineSglParameter("Duration_step", 0.100f, 0, parameters.pparams + param_size * 2);
 
             // The third argument is the step index. Each of steps 0 to 2 gets its own
             // Current_step, vs_initial and Duration_step.
-            ECLib.BL_DefineSglParameter("Current_step", -0.001f, 1, (IntPtr)parameters.pparams + param_size * 3);
-            ECLib.BL_DefineBoolParameter("vs_initial", false, 1, (IntPtr)parameters.pparams + param_size * 4);
-            ECLib.BL_DefineSglParameter("Duration_step", 0.200f, 1, (IntPtr)parameters.pparams + param_size * 5);
+            ECLib.BL_DefineSglParameter("Current_step", -0.001f, 1, parameters.pparams + param_size * 3);
+            ECLib.BL_DefineBoolParameter("vs_initial", false, 1, parameters.pparams + param_size * 4);
+            ECLib.BL_DefineSglParameter("Duration_step", 0.200f, 1, parameters.pparams + param_size * 5);
 
-            ECLib.BL_DefineSglParameter("Current_step", 0.004f, 2, (IntPtr)parameters.pparams + param_size * 6);
-            ECLib.BL_DefineBoolParameter("vs_initial", false, 2, (IntPtr)parameters.pparams + param_size * 7);
-            ECLib.BL_DefineSglParameter("Duration_step", 0.100f, 2, (IntPtr)parameters.pparams + param_size * 8);
+            ECLib.BL_DefineSglParameter("Current_step", 0.004f, 2, parameters.pparams + param_size * 6);
+            ECLib.BL_DefineBoolParameter("vs_initial", false, 2, parameters.pparams + param_size * 7);
+            ECLib.BL_DefineSglParameter("Duration_step", 0.100f, 2, parameters.pparams + param_size * 8);
 
-            ECLib.BL_DefineIntParameter("Step_number", 2, 0, (IntPtr)parameters.pparams + param_size * 9);
-            ECLib.BL_DefineIntParameter("N_Cycles", 0, 0, (IntPtr)parameters.pparams + param_size * 10);
-            ECLib.BL_DefineSglParameter("Record_every_dE", 0.100f, 0, (IntPtr)parameters.pparams + param_size * 11);
-            ECLib.BL_DefineSglParameter("Record_every_dT", 0.010f, 0, (IntPtr)parameters.pparams + param_size * 12);
-            ECLib.BL_DefineIntParameter("I_Range", 8, 0, (IntPtr)parameters.pparams + param_size * 13);
-            ECLib.BL_DefineIntParameter("E_Range", 3, 0, (IntPtr)parameters.pparams + param_size * 14);
-            ECLib.BL_DefineIntParameter("Bandwidth", 5, 0, (IntPtr)parameters.pparams + param_size * 15);
+            ECLib.BL_DefineIntParameter("Step_number", 2, 0, parameters.pparams + param_size * 9);
+            ECLib.BL_DefineIntParameter("N_Cycles", 0, 0, parameters.pparams + param_size * 10);
+            ECLib.BL_DefineSglParameter("Record_every_dE", 0.100f, 0, parameters.pparams + param_size * 11);
+            ECLib.BL_DefineSglParameter("Record_every_dT", 0.010f, 0, parameters.pparams + param_size * 12);
+            ECLib.BL_DefineIntParameter("I_Range", 8, 0, parameters.pparams + param_size * 13);
+            ECLib.BL_DefineIntParameter("E_Range", 3, 0, parameters.pparams + param_size * 14);
+            ECLib.BL_DefineIntParameter("Bandwidth", 5, 0, parameters.pparams + param_size * 15);
 
             return result;
         }
