@@ -417,8 +417,7 @@ namespace ECLibSharpExample
                             {
                                 // NIKITA devices add the label i + 1 sixteen times; other devices
                                 // add the zero-based index i.
-                                int chn = i + 1;
-                                channel_combo.Items.Add(chn.ToString());
+                                channel_combo.Items.Add((i + 1).ToString());
                             }
                         else
                         {
@@ -491,8 +490,6 @@ namespace ECLibSharpExample
 
         private String[] parseChronoData(ECLibData data, int idx)
         {
-            bool is_vmp4 = ECLib.is_vmp4(infos.DeviceCode);
-
             // Calculate current row start offset based on the total number of column
             int row_index = idx * data.Infos.NbCols;
 
@@ -526,15 +523,8 @@ namespace ECLibSharpExample
 
         private String[] parsePEISData(ECLibData data, int idx)
         {
-            bool is_vmp4 = ECLib.is_vmp4(infos.DeviceCode);
-
-            // Calculate current row start offset based on the total number of column
-            int row_index = idx * data.Infos.NbCols;
-            
             // PEIS rows are laid out as the chrono ones: Time, Ewe, I, cycle.
-            String[] items = parseChronoData(data, idx);
-
-            return items;
+            return parseChronoData(data, idx);
         }
         
         private ECLib.ErrorCode setPEISParams(ref ECLib.EccParams parameters, ref String file)
