@@ -174,7 +174,7 @@ namespace ECLibSharpExample
 
                     // szBuffer is passed by ref, so it is set back to the full 512-byte capacity
                     // before the next call.
-                    szBuffer = 512;
+                    szBuffer = message.Length;
 
                     System.Threading.Thread.Sleep(100);
                 }
@@ -982,7 +982,7 @@ namespace ECLibSharpExample
                         break; // Stop on error
 
                     // szBuffer is passed by ref, so it is restored to 512 before the next call.
-                    szBuffer = 512;
+                    szBuffer = message.Length;
 
                     Thread.Sleep(100);
                 }
