@@ -104,10 +104,6 @@ namespace ECLibSharpExample
             if (e.Cancelled || conn_id == -1)
                 return;
 
-            // If the work was cancelled or connection is lost stop the method
-            if (conn_id == -1)
-                return;
-
             // The sender identifies which worker finished. Anything other than msg_worker is
             // reported as data.
             string thread_source = sender == msg_worker ? "Message" : "Data";
@@ -1003,10 +999,6 @@ namespace ECLibSharpExample
         /// </summary>
         private void RunCleanupProcess(int taskIndex, ECLib.ErrorCode eResult)
         {
-            // If the connection is lost stop the method
-            if (conn_id == -1)
-                return;
-            
             // If the connection is lost stop the method
             if (conn_id == -1)
                 return;
